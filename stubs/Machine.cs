@@ -10,8 +10,12 @@ static class Machine
 {
     public static string PathOf(string file) => Path.Combine(Path.GetFullPath(Environment.GetEnvironmentVariable("MACHINE_ROOT") ?? "/"), file);
 
-    // A file's text, trimmed; null where it is missing.
-    public static string Read(string file) => File.Exists(PathOf(file)) ? File.ReadAllText(PathOf(file)).Trim() : null;
+    // A file's text, trimmed; null where it is missing or can't be read.
+    public static string Read(string file)
+    {
+        try { return File.ReadAllText(PathOf(file)).Trim(); }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return null; }
+    }
 
     // A file's first number, such as "16384000" of "16384000 kB"; null where there is none.
     public static double? Number(string text) =>

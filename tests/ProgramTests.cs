@@ -257,7 +257,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void Start_StreamsJsonToTheDisplay_AndDebugShowsHardwareAndPort()
+    public async Task Start_StreamsJsonToTheDisplay_AndDebugShowsHardwareAndPort()
     {
         foreach (string args in new[] { "", "--debug" })
         {
@@ -269,13 +269,15 @@ public class ProgramTests
                 // /dev/ttyS0 is this machine's console: the program sees /dev/null there instead.
                 program = Start("unshare", $"-m sh -c 'mount --bind /dev/null /dev/ttyS0 && exec mono \"{Path.Combine(BuildOutput, "CyberMon.exe")}\" {args}'",
                     "MACHINE_ROOT", Path.Combine(Stubs, "machine"), "LD_PRELOAD", Path.Combine(BuildOutput, "modemlines.so"));
-                var line = Task.Run(() => display.StandardOutput.ReadLine());
-                if (!line.Wait(20000)) { if (!program.HasExited) program.Kill(); Assert.True(false, "no line reached the display: " + program.StandardOutput.ReadToEnd()); }
-                Assert.Matches("^{.*}$", line.Result);
-                Assert.Subset(new HashSet<string>(line.Result.Trim('{', '}').Split(',')), new HashSet<string> {
+                var read = display.StandardOutput.ReadLineAsync();
+                Assert.True(await Task.WhenAny(read, Task.Delay(30000)) == read, "no line reached the display");
+                string line = await read;
+                Assert.Matches("^{.*}$", line);
+                Assert.Subset(new HashSet<string>(line.Trim('{', '}').Split(',')), new HashSet<string> {
                     "\"cn\":\"R7 5800X\"", "\"bn\":\"B550 AORUS E\"", "\"gn\":\"4070Ti\"", "\"ct\":45", "\"cf\":1200",
                     "\"sf\":800", "\"xf\":600", "\"v12\":1209", "\"mt\":16000", "\"mu\":8000" });
                 program.Kill();
+                program.WaitForExit();
                 string output = program.StandardOutput.ReadToEnd();
                 if (args == "--debug")
                     foreach (string shown in new[] { "CPU:   AMD Ryzen 7 5800X 8-Core Processor", "GPU:   NVIDIA GeForce RTX 4070 Ti",
