@@ -32,6 +32,8 @@ static class Machine
         (Read(file) ?? "").Split('\n').Select(l => l.Split(new[] { ':' }, 2))
             .Where(p => p.Length == 2 && p[0].Trim() == name).Select(p => p[1].Trim()).ToArray();
 
+    public static string Field(string file, string name) => Fields(file, name).FirstOrDefault();
+
     // The hwmon chips, sys/class/hwmon/*, with their names.
     public static (string Folder, string Name)[] Chips() =>
         Folders("sys/class/hwmon", "*").Select(f => (f, Read(Path.Combine(f, "name")) ?? "")).ToArray();

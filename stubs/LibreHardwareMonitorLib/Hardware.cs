@@ -52,7 +52,7 @@ namespace LibreHardwareMonitor.Hardware
             if (IsCpuEnabled)
             {
                 string[] cpuChips = chips.Where(c => CpuChips.Contains(c.Name)).Select(c => c.Folder).ToArray();
-                Hardware.Add(new Hardware(HardwareType.Cpu, Machine.Fields("proc/cpuinfo", "model name").FirstOrDefault() ?? "CPU", h => Cpu(h, cpuChips)));
+                Hardware.Add(new Hardware(HardwareType.Cpu, Machine.Field("proc/cpuinfo", "model name") ?? "CPU", h => Cpu(h, cpuChips)));
             }
             if (IsGpuEnabled)
                 foreach (var c in chips.Where(c => GpuChips.ContainsKey(c.Name)))
@@ -82,7 +82,7 @@ namespace LibreHardwareMonitor.Hardware
                 h.Add(SensorType.Load, "CPU Total", total > 0 ? 100 * (total - idle) / total : 0);
             }
             h.Add(SensorType.Clock, "Core #1", Machine.NumberIn("sys/devices/system/cpu/cpu0/cpufreq/scaling_cur_freq") / 1000
-                ?? Machine.Number(Machine.Fields("proc/cpuinfo", "cpu MHz").FirstOrDefault()));
+                ?? Machine.Number(Machine.Field("proc/cpuinfo", "cpu MHz")));
             foreach (string chip in chips) h.Inputs(chip, "temp", SensorType.Temperature, 1000);
             h.Add(SensorType.Power, "CPU Package", h.Rate("sys/class/powercap/intel-rapl:0/energy_uj") / 1e6);
         }
@@ -109,8 +109,8 @@ namespace LibreHardwareMonitor.Hardware
         static void Memory(Hardware h)
         {
             // proc/meminfo is in kB: the data sensors are in GB.
-            double? total = Machine.Number(Machine.Fields("proc/meminfo", "MemTotal").FirstOrDefault());
-            double? available = Machine.Number(Machine.Fields("proc/meminfo", "MemAvailable").FirstOrDefault());
+            double? total = Machine.Number(Machine.Field("proc/meminfo", "MemTotal"));
+            double? available = Machine.Number(Machine.Field("proc/meminfo", "MemAvailable"));
             h.Add(SensorType.Load, "Memory", 100 * (total - available) / total);
             h.Add(SensorType.Data, "Memory Used", (total - available) / 1048576);
             h.Add(SensorType.Data, "Memory Available", available / 1048576);

@@ -58,18 +58,19 @@ namespace System.Management
 
         static IEnumerable<Dictionary<string, object>> Objects(string wmiClass)
         {
-            string Cpu(string field) => Machine.Fields("proc/cpuinfo", field).FirstOrDefault();
-            string Mem(string field) => Machine.Fields("proc/meminfo", field).FirstOrDefault();
             switch (wmiClass.ToLowerInvariant())
             {
                 case "win32_processor":
                     if (Machine.Read("proc/cpuinfo") != null)
-                        yield return Properties("Name", Cpu("model name"), "NumberOfCores", Cpu("cpu cores"),
-                            "ThreadCount", Machine.Fields("proc/cpuinfo", "processor").Length, "CurrentClockSpeed", (int?)Machine.Number(Cpu("cpu MHz")));
+                        yield return Properties("Name", Machine.Field("proc/cpuinfo", "model name"),
+                            "NumberOfCores", Machine.Field("proc/cpuinfo", "cpu cores"),
+                            "ThreadCount", Machine.Fields("proc/cpuinfo", "processor").Length,
+                            "CurrentClockSpeed", (int?)Machine.Number(Machine.Field("proc/cpuinfo", "cpu MHz")));
                     break;
                 case "win32_operatingsystem":
                     if (Machine.Read("proc/meminfo") != null)
-                        yield return Properties("TotalVisibleMemorySize", (long?)Machine.Number(Mem("MemTotal")), "FreePhysicalMemory", (long?)Machine.Number(Mem("MemAvailable")));
+                        yield return Properties("TotalVisibleMemorySize", (long?)Machine.Number(Machine.Field("proc/meminfo", "MemTotal")),
+                            "FreePhysicalMemory", (long?)Machine.Number(Machine.Field("proc/meminfo", "MemAvailable")));
                     break;
                 case "win32_baseboard":
                     string vendor = Machine.Read("sys/class/dmi/id/board_vendor"), product = Machine.Read("sys/class/dmi/id/board_name");
