@@ -37,9 +37,9 @@ namespace System.Management
             var found = new List<ManagementObject>();
             foreach (var all in Objects(q.Groups[2].Value))
             {
-                if (q.Groups[3].Success && !like.IsMatch((all.TryGetValue(q.Groups[3].Value, out object v) ? v : "").ToString())) continue;
-                found.Add(new ManagementObject(Properties(all.Where(p => selected[0] == "*" || selected.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
-                    .SelectMany(p => new[] { p.Key, p.Value }).ToArray())));
+                if (q.Groups[3].Success && !like.IsMatch(Convert.ToString(all.TryGetValue(q.Groups[3].Value, out object v) ? v : null))) continue;
+                found.Add(new ManagementObject(all.Where(p => selected[0] == "*" || selected.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
+                    .ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase)));
             }
             return found;
         }
