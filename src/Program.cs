@@ -18,6 +18,7 @@ namespace CyberMon
         [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern bool AllocConsole();
         [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern bool FreeConsole();
         [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern IntPtr GetConsoleWindow();
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern ulong GetTickCount64();
         static bool hasConsole = false;
 
         static void Print(string msg) { if (!hasConsole) return; try { Console.WriteLine(msg); } catch { } }
@@ -450,9 +451,8 @@ namespace CyberMon
                 {
                     var psi = new ProcessStartInfo("nvidia-smi", "--query-gpu=temperature.gpu,utilization.gpu,power.draw,memory.used,memory.total,clocks.current.graphics --format=csv,noheader,nounits")
                     { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
-                    var p = Process.Start(psi);
-                    string result = p.StandardOutput.ReadToEnd().Trim();
-                    p.WaitForExit(5000);
+                    string result;
+                    using (var p = Process.Start(psi)) { result = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(5000); }
                     string[] vals = result.Split(',');
                     // If nvidia-smi returns fewer than six fields, the seeded zeros stay. Parsing
                     // uses InvariantCulture because nvidia-smi writes '.' as the decimal
@@ -486,7 +486,7 @@ namespace CyberMon
                 }
             }
             catch { }
-            try { data["up"] = Environment.TickCount/1000; } catch { }
+            try { data["up"] = (int)(GetTickCount64()/1000); } catch { }
             if (!data.ContainsKey("cc") || Convert.ToInt32(data["cc"])==0)
             {
             try
