@@ -296,7 +296,7 @@ namespace CyberMon
             // The result is "R7 5800X".
             for(int i=0;i<parts.Length;i++){string cleaned=parts[i].Trim(',').Trim(); if(cleaned=="Threadripper")series="TR";
                 if(cleaned=="3"||cleaned=="5"||cleaned=="7"||cleaned=="9"){if(i>0&&parts[i-1].Contains("Ryzen"))series="R"+cleaned;}
-                if(cleaned.Length>=4&&char.IsDigit(cleaned[0])&&Enumerable.Count(cleaned,char.IsDigit)>=3){if(char.IsLetterOrDigit(cleaned[cleaned.Length-1]))model=cleaned;}}
+                if(cleaned.Length>=4&&char.IsDigit(cleaned[0])&&cleaned.Count(char.IsDigit)>=3){if(char.IsLetterOrDigit(cleaned[cleaned.Length-1]))model=cleaned;}}
             if(!string.IsNullOrEmpty(model))return string.IsNullOrEmpty(series)?model:series+" "+model;
             // Otherwise the last word of at least three characters without a trademark or generic
             // label is used. The final fallback is the first 12 characters.
